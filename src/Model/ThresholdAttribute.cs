@@ -19,15 +19,15 @@ namespace Plugin.Threshold.Model
         /// Property setters bypass the lower-versus-upper check, so only values passed through the
         /// constructor are guaranteed ordered.
         /// </summary>
-        public ThresholdAttribute(string description = null, decimal upperLimit = 100, decimal lowerLimit = 0)
+        public ThresholdAttribute(string description = null, double upperLimit = 100, double lowerLimit = 0)
         {
             this.Description = description;
             if (lowerLimit > upperLimit)
             {
                 throw new ArgumentException("Lower limit cannot be greater than upper limit.");
             }
-            this.UpperLimit = upperLimit;
-            this.LowerLimit = lowerLimit;
+            this.UpperLimit = (decimal)upperLimit;
+            this.LowerLimit = (decimal)lowerLimit;
         }
     }
 }
