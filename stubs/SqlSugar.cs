@@ -145,17 +145,27 @@ namespace SqlSugar
     }
 
     /// <summary>
-    /// An insert; the row always gets the next identity of its table, whatever Id the entity has.
+    /// A write of one entity, done by one of the Execute methods.
     /// </summary>
-    public class SugarInsertable<T>
+    public abstract class SugarCommand<T>
     {
-        private readonly SqlSugarClient _client;
-        private readonly T _entity;
+        protected readonly SqlSugarClient _client;
+        protected readonly T _entity;
 
-        internal SugarInsertable(SqlSugarClient client, T entity)
+        internal SugarCommand(SqlSugarClient client, T entity)
         {
             _client = client;
             _entity = entity;
+        }
+    }
+
+    /// <summary>
+    /// An insert; the row always gets the next identity of its table, whatever Id the entity has.
+    /// </summary>
+    public class SugarInsertable<T> : SugarCommand<T>
+    {
+        internal SugarInsertable(SqlSugarClient client, T entity) : base(client, entity)
+        {
         }
 
         public int ExecuteCommand()
@@ -178,15 +188,10 @@ namespace SqlSugar
     /// <summary>
     /// Replaces the stored row that has the entity's primary key.
     /// </summary>
-    public class SugarUpdateable<T>
+    public class SugarUpdateable<T> : SugarCommand<T>
     {
-        private readonly SqlSugarClient _client;
-        private readonly T _entity;
-
-        internal SugarUpdateable(SqlSugarClient client, T entity)
+        internal SugarUpdateable(SqlSugarClient client, T entity) : base(client, entity)
         {
-            _client = client;
-            _entity = entity;
         }
 
         /// <summary>
@@ -200,15 +205,10 @@ namespace SqlSugar
     /// <summary>
     /// Updates the row with the entity's key where there is one, else inserts the entity.
     /// </summary>
-    public class SugarStorageable<T>
+    public class SugarStorageable<T> : SugarCommand<T>
     {
-        private readonly SqlSugarClient _client;
-        private readonly T _entity;
-
-        internal SugarStorageable(SqlSugarClient client, T entity)
+        internal SugarStorageable(SqlSugarClient client, T entity) : base(client, entity)
         {
-            _client = client;
-            _entity = entity;
         }
 
         public T ExecuteReturnEntity()
