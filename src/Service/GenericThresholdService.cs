@@ -69,8 +69,9 @@ namespace Plugin.Threshold.Service
                 .Where(p => p.GetCustomAttribute<ThresholdAttribute>() != null)
                 .Select(p => p.Name);
 
-            // Returns an empty list regardless of stored rows.
-            return new List<ThresholdConfig>();
+            // GetActiveConfigAsync(moduleName) returns history rows too, so only active ones are kept.
+            var configs = await _thresholdConfigService.GetActiveConfigAsync(moduleName);
+            return configs.Where(x => x.IsActive && x.Name == configName && properties.Contains(x.Attribute)).ToList();
         }
 
         public async Task UpdateThresholdLimitsAsync<T>(string propertyName, decimal upperLimit, decimal lowerLimit, string moduleName, string configName, string @operator, string changeReason)
@@ -87,9 +88,12 @@ namespace Plugin.Threshold.Service
                 throw new ArgumentException("Lower limit cannot be greater than upper limit.");
             }
 
-            // Id is left at 0, so the versioning update looks up an active row with Id 0.
+            // The Id of the active row; with none it stays 0 and the versioning update reports it
+            // as not found.
+            var activeConfig = await _thresholdConfigService.GetActiveConfigAsync(moduleName, propertyName);
             var config = new ThresholdConfig
             {
+                Id = activeConfig?.Id ?? 0,
                 Name = configName,
                 ModuleName = moduleName,
                 Attribute = propertyName,
