@@ -69,7 +69,8 @@ namespace SqlSugar
         {
             var table = TableOf(type);
             var key = KeyOf(type);
-            var index = table.Rows.FindIndex(r => Equals(key.GetValue(r), key.GetValue(entity)));
+            var id = key.GetValue(entity);
+            var index = table.Rows.FindIndex(r => Equals(key.GetValue(r), id));
             if (index < 0) return 0;
             table.Rows[index] = Copy(entity);
             return 1;

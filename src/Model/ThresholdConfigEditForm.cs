@@ -121,8 +121,10 @@ public class ThresholdConfigEditForm : Form
     private void CmbModuleName_SelectedIndexChanged(object sender, EventArgs e)
     {
         cmbAttribute.Items.Clear();
-        var properties = SelectedModuleType()?.GetProperties().Where(p => p.GetCustomAttribute<ThresholdAttribute>() != null);
-        foreach (var property in properties ?? Enumerable.Empty<PropertyInfo>())
+        var moduleType = SelectedModuleType();
+        if (moduleType == null) return;
+
+        foreach (var property in moduleType.GetProperties().Where(p => p.GetCustomAttribute<ThresholdAttribute>() != null))
         {
             cmbAttribute.Items.Add(property.Name);
         }
