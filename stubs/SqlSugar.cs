@@ -87,30 +87,41 @@ namespace SqlSugar
 
         /// <summary>
         /// Runs the action; when it throws, every table goes back to what it held before, and the
-        /// exception reaches the caller.
+        /// exception is not thrown on but handed back in the result.
         /// </summary>
-        public void UseTran(Action action)
+        public DbResult<bool> UseTran(Action action)
         {
-            UseTranAsync(() =>
+            return UseTranAsync(() =>
             {
                 action();
                 return Task.CompletedTask;
             }).GetAwaiter().GetResult();
         }
 
-        public async Task UseTranAsync(Func<Task> action)
+        public async Task<DbResult<bool>> UseTranAsync(Func<Task> action)
         {
             var saved = _tables.ToDictionary(t => t.Key, t => new Table { Rows = t.Value.Rows.ToList(), NextId = t.Value.NextId });
             try
             {
                 await action();
+                return new DbResult<bool> { IsSuccess = true };
             }
-            catch
+            catch (Exception ex)
             {
                 _tables = saved;
-                throw;
+                return new DbResult<bool> { ErrorException = ex };
             }
         }
+    }
+
+    /// <summary>
+    /// How a transaction ended: IsSuccess, or the exception that rolled it back.
+    /// </summary>
+    public class DbResult<T>
+    {
+        public bool IsSuccess { get; set; }
+
+        public Exception ErrorException { get; set; }
     }
 
     /// <summary>

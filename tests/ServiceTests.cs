@@ -54,6 +54,7 @@ public class ServiceTests
         var id = await AddRow();
 
         await Assert.ThrowsAsync<ArgumentException>(() => _service.UpdateConfigAsync(Update(id + 1, 10, 90)));
+        Assert.Throws<ArgumentException>(() => _service.UpdateConfig(Update(id + 1, 10, 90)));
         Assert.Throws<ArgumentException>(() => _service.UpdateConfig(Update(id, 90, 10)));
 
         var row = Assert.Single(Rows());

@@ -161,7 +161,7 @@ namespace Plugin.Threshold.Service
             // Validation runs before the transaction so an invalid config never opens one.
             config.Validate();
 
-            await _client.UseTranAsync(async () =>
+            var result = await _client.UseTranAsync(async () =>
             {
                 var oldData = await _client.Queryable<ThresholdConfig>()
                     .FirstAsync(x => x.Id == config.Id && x.IsActive);
@@ -187,6 +187,9 @@ namespace Plugin.Threshold.Service
                 OnConfigChanged?.Invoke();
 
             });
+            // The transaction hands back its failure instead of throwing it.
+            if (!result.IsSuccess)
+                throw result.ErrorException;
         }
 
         /// <summary>
@@ -196,7 +199,7 @@ namespace Plugin.Threshold.Service
         {
             config.Validate();
 
-            _client.UseTran(() =>
+            var result = _client.UseTran(() =>
             {
                 var oldData = _client.Queryable<ThresholdConfig>()
                     .First(x => x.Id == config.Id && x.IsActive);
@@ -213,6 +216,8 @@ namespace Plugin.Threshold.Service
                 OnConfigChanged?.Invoke();
 
             });
+            if (!result.IsSuccess)
+                throw result.ErrorException;
         }
 
         #endregion
