@@ -115,6 +115,7 @@ public class ServiceTests
         await _generic.CreateThresholdConfigsAsync<Sample>("示例", "主配置", "张三", "新增");
         await _generic.CreateThresholdConfigsAsync<Sample>("示例", "备用配置", "张三", "新增");
         await _generic.UpdateThresholdLimitsAsync<Sample>("Temperature", 70, -10, "示例", "主配置", "张三", "调整");
+        await _generic.UpdateThresholdLimitsAsync<Sample>("Temperature", 60, -10, "示例", "备用配置", "张三", "调整");
 
         var configs = await _generic.GetThresholdConfigsAsync<Sample>("示例", "主配置");
 

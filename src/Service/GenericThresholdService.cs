@@ -88,9 +88,10 @@ namespace Plugin.Threshold.Service
                 throw new ArgumentException("Lower limit cannot be greater than upper limit.");
             }
 
-            // The Id of the active row; with none it stays 0 and the versioning update reports it
-            // as not found.
-            var activeConfig = await _thresholdConfigService.GetActiveConfigAsync(moduleName, propertyName);
+            // The Id of the active row of that config name; with none it stays 0 and the versioning
+            // update reports it as not found.
+            var activeConfig = (await _thresholdConfigService.GetActiveConfigAsync(moduleName))
+                .FirstOrDefault(x => x.IsActive && x.Name == configName && x.Attribute == propertyName);
             var config = new ThresholdConfig
             {
                 Id = activeConfig?.Id ?? 0,
