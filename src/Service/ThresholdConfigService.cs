@@ -114,11 +114,11 @@ namespace Plugin.Threshold.Service
         /// </summary>
         public async Task<bool> AddConfigAsync(ThresholdConfig config)
         {
-            // The event fires before the insert, so handlers that reload data may not see the new
-            // row yet, and they still fire if the insert fails.
-            OnConfigChanged?.Invoke();
             // Writes the generated identity back into config.Id, which later updates rely on.
-            return await _client.Insertable(config).ExecuteCommandIdentityIntoEntityAsync();
+            var added = await _client.Insertable(config).ExecuteCommandIdentityIntoEntityAsync();
+            // Raised after the insert, so handlers that reload data see the new row.
+            OnConfigChanged?.Invoke();
+            return added;
         }
 
         /// <summary>
@@ -126,8 +126,9 @@ namespace Plugin.Threshold.Service
         /// </summary>
         public bool AddConfig(ThresholdConfig config)
         {
+            var added = _client.Insertable(config).ExecuteCommandIdentityIntoEntity();
             OnConfigChanged?.Invoke();
-            return _client.Insertable(config).ExecuteCommandIdentityIntoEntity();
+            return added;
         }
 
         /// <summary>
@@ -135,9 +136,10 @@ namespace Plugin.Threshold.Service
         /// </summary>
         public async Task<ThresholdConfig> AddOrUpdateConfigAsync(ThresholdConfig config)
         {
-            OnConfigChanged?.Invoke();
             // Inserts or updates depending on whether the Id matches an existing row.
-            return await _client.Storageable(config).ExecuteReturnEntityAsync();
+            var stored = await _client.Storageable(config).ExecuteReturnEntityAsync();
+            OnConfigChanged?.Invoke();
+            return stored;
         }
 
         /// <summary>
@@ -145,8 +147,9 @@ namespace Plugin.Threshold.Service
         /// </summary>
         public ThresholdConfig AddOrUpdateConfig(ThresholdConfig config)
         {
+            var stored = _client.Storageable(config).ExecuteReturnEntity();
             OnConfigChanged?.Invoke();
-            return _client.Storageable(config).ExecuteReturnEntity();
+            return stored;
         }
 
         #endregion
