@@ -103,17 +103,17 @@ public class ThresholdConfigForm : UserControl
 
     /// <summary>
     /// async void, so callers cannot await it: the constructor, add, edit, disable and refresh all
-    /// return before the grid is refilled. A second call while one is pending can interleave Clear
-    /// and Add, leaving rows from both fetches.
+    /// return before the grid is refilled. Each call clears and refills the grid in one step after
+    /// its fetch, so a second call while one is pending leaves the rows of one fetch only.
     /// </summary>
     private async void LoadConfigs()
     {
         try
         {
-            // Rows are cleared before the await, so during the fetch the grid is empty, and if the
-            // fetch throws it stays empty apart from the error box.
-            dgvConfigs.Rows.Clear();
+            // Rows are cleared after the await, so during the fetch the grid keeps its rows, and if
+            // the fetch throws they stay beside the error box.
             var configs = await _configService.GetAllActiveConfigsAsync();
+            dgvConfigs.Rows.Clear();
             
             foreach (var config in configs)
             {
