@@ -90,8 +90,8 @@ namespace Plugin.Threshold.Service
 
             // The Id of the active row of that config name; with none it stays 0 and the versioning
             // update reports it as not found.
-            var activeConfig = (await _thresholdConfigService.GetActiveConfigAsync(moduleName))
-                .FirstOrDefault(x => x.IsActive && x.Name == configName && x.Attribute == propertyName);
+            var activeConfig = (await GetThresholdConfigsAsync<T>(moduleName, configName))
+                .FirstOrDefault(x => x.Attribute == propertyName);
             var config = new ThresholdConfig
             {
                 Id = activeConfig?.Id ?? 0,
